@@ -29,6 +29,7 @@ namespace ExpressMenu
 		private MenuItem mnuExit;
 		private MenuItem mnuShow;
 		private MenuItem mnuEdit;
+		private MenuItem mnuHotkey;
 		private System.IO.FileSystemWatcher fileSystemWatcher1;
 		private ContextMenuStrip contextMenuStrip1;
 		private System.Windows.Forms.Timer timerReload;
@@ -103,6 +104,7 @@ namespace ExpressMenu
 			this.mnuShow = new System.Windows.Forms.MenuItem();
 			this.mnuAbout = new System.Windows.Forms.MenuItem();
 			this.mnuEdit = new System.Windows.Forms.MenuItem();
+			this.mnuHotkey = new System.Windows.Forms.MenuItem();
 			this.menuItem7 = new System.Windows.Forms.MenuItem();
 			this.mnuExit = new System.Windows.Forms.MenuItem();
 			this.fileSystemWatcher1 = new System.IO.FileSystemWatcher();
@@ -125,6 +127,7 @@ namespace ExpressMenu
             this.mnuShow,
             this.mnuAbout,
             this.mnuEdit,
+            this.mnuHotkey,
             this.menuItem7,
             this.mnuExit});
 			// 
@@ -146,14 +149,20 @@ namespace ExpressMenu
 			this.mnuEdit.Text = "Edit Menu";
 			this.mnuEdit.Click += new System.EventHandler(this.mnuEdit_Click);
 			// 
+			// mnuHotkey
+			// 
+			this.mnuHotkey.Index = 3;
+			this.mnuHotkey.Text = "Hot Key...";
+			this.mnuHotkey.Click += new System.EventHandler(this.mnuHotkey_Click);
+			// 
 			// menuItem7
 			// 
-			this.menuItem7.Index = 3;
+			this.menuItem7.Index = 4;
 			this.menuItem7.Text = "-";
 			// 
 			// mnuExit
 			// 
-			this.mnuExit.Index = 4;
+			this.mnuExit.Index = 5;
 			this.mnuExit.Text = "Exit";
 			this.mnuExit.Click += new System.EventHandler(this.menu_App_Exit);
 			// 
@@ -814,8 +823,17 @@ namespace ExpressMenu
 
         private void OpenMenuFolder()
         {
-            Process.Start("explorer.exe", GetMenuPath());
+            // Quoted, since the path holds a space and the argument string is split at spaces.
+            Process.Start("explorer.exe", "\"" + GetMenuPath() + "\"");
         }
+
+		private void mnuHotkey_Click(object sender, System.EventArgs e)
+		{
+			FormHotkey form = new FormHotkey();
+			form.SetParentForm(this);
+			form.SetHotKey(m_hotkey.ToString());
+			form.Show();
+		}
 
 		private void fileSystemWatcher1_Changed(object sender, System.IO.FileSystemEventArgs e)
 		{
