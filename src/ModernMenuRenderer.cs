@@ -69,9 +69,11 @@ namespace ExpressMenu
 		/// </summary>
 		public void FitWidth(ContextMenuStrip menu)
 		{
-			// Measured afresh, so a menu that got narrower after a reload shrinks.
+			// Measured afresh, so a menu that got narrower after a reload shrinks. The width comes from a
+			// fresh layout, since Mono's GetPreferredSize leaves out the image column.
 			menu.MinimumSize = Size.Empty;
-			int width = menu.GetPreferredSize(Size.Empty).Width;
+			menu.PerformLayout();
+			int width = menu.Width;
 			menu.MinimumSize = new Size(width, 0);
 			FitDropDowns(menu.Items, width);
 		}
