@@ -132,8 +132,8 @@ namespace ExpressMenu
 		void DrawSettingsGlyph(Graphics g, ToolStripItem item)
 		{
 			int size = Scale(10);
-			int column = item.Owner is ToolStripDropDownMenu ? Scale(24) : item.Height;
-			Rectangle ring = new Rectangle((column - size) / 2 + Scale(2), (item.Height - size) / 2, size, size);
+			int column = item.Owner.ImageScalingSize.Width;
+			Rectangle ring = new Rectangle(Scale(4) + (column - size) / 2, (item.Height - size) / 2, size, size);
 			g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 			using (var pen = new Pen(TextColor, Scale(2)))
 			using (var brush = new SolidBrush(TextColor))
