@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using ExpressMenu.Helpers;
 using Xunit;
 
-// The tests share the process's environment (HOME, XDG_DATA_HOME, PATH) and the hotkey table.
+// The tests share the process's environment (XDG_DATA_HOME, PATH), the registry and the hotkey table.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ExpressMenu.Tests
@@ -15,7 +15,7 @@ namespace ExpressMenu.Tests
 	/// <summary>frmMain as Main creates it, over a menu folder of the test's own.</summary>
 	sealed class App : IDisposable
 	{
-		const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+		public const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
 		public readonly frmMain Form;
 		public readonly string MenuPath;

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using ExpressMenu.Helpers;
 using Xunit;
@@ -10,17 +9,16 @@ namespace ExpressMenu.Tests
 {
 	public class DialogTests
 	{
-		const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 		const NativeWIN32.KeyModifiers None = NativeWIN32.KeyModifiers.None;
 
 		static T Field<T>(Form form, string name)
 		{
-			return (T)form.GetType().GetField(name, Private).GetValue(form);
+			return (T)form.GetType().GetField(name, App.Private).GetValue(form);
 		}
 
 		static void Key(Form form, string handler, Control box, Keys keys)
 		{
-			form.GetType().GetMethod(handler, Private).Invoke(form, new object[] { box, new KeyEventArgs(keys) });
+			form.GetType().GetMethod(handler, App.Private).Invoke(form, new object[] { box, new KeyEventArgs(keys) });
 		}
 
 		[Fact]
