@@ -116,6 +116,9 @@ namespace ExpressMenu
 		{
 			frmMain frmParent = m_parentForm;
 			Keys c = e.KeyCode;
+			// A modifier on its own is not yet a combination, even when it is released first.
+			if (c == Keys.ControlKey || c == Keys.ShiftKey || c == Keys.Menu || c == Keys.LWin || c == Keys.RWin)
+				return;
 			bool bCtrl = (ModifierKeys & Keys.Control) > 0;
 			bool bShift = (ModifierKeys & Keys.Shift) > 0;
 			bool bAlt = (ModifierKeys & Keys.Alt) > 0;
@@ -126,7 +129,7 @@ namespace ExpressMenu
 			// SetParentForm must have been called first. frmMain keeps the new hotkey only if it
 			// registers, and otherwise restores the old one.
 			frmParent.SetHotKey(c, bCtrl, bShift, bAlt, bWin);
-			// Closes after the first key released, whatever the result.
+			// Closes after the first key other than a modifier is released, whatever the result.
 			Close();
 		}
 	}

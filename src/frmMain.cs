@@ -273,6 +273,11 @@ namespace ExpressMenu
 					MessageBoxIcon.Information
 				);
 			}
+			finally
+			{
+				// Disposing releases the process handle; the launched program runs on.
+				process.Dispose();
+			}
 		}
 
 		private void menu_App_Exit(object sender, System.EventArgs e)
@@ -286,6 +291,10 @@ namespace ExpressMenu
 			NativeWIN32.UnregisterHotKey(Handle, HotkeyId);
 			notifyIcon1.Visible = false;
 			Application.Exit();
+			// Before the message loop runs, as when the constructor can't create the menu folder, Exit
+			// has no loop to end and Main would then start one that nothing ends.
+			if (!Application.MessageLoop)
+				Environment.Exit(1);
 		}
 
 		public void SetHotKey(Keys key, bool bCtrl, bool bShift, bool bAlt, bool bWindows)

@@ -91,6 +91,9 @@ namespace ExpressMenu.Tests
 				FormHotkey dialog = Application.OpenForms.OfType<FormHotkey>().Single();
 				TextBox box = Field<TextBox>(dialog, "textBox_CurrentHotKey");
 				Assert.Equal(old.ToString(), box.Text);
+				Key(dialog, "onkeyup", box, Keys.ControlKey);
+				Assert.False(dialog.IsDisposed);
+				Assert.True(App.Held(old));
 				Key(dialog, "onkeyup", box, Keys.F9);
 				Assert.True(dialog.IsDisposed);
 				Assert.True(App.Held(f9));

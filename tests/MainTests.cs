@@ -89,7 +89,11 @@ namespace ExpressMenu.Tests
 		{
 			using (var app = new App())
 			{
-				app.Call("menu_App_Exit", null, EventArgs.Empty);
+				// The tray menu's Exit runs inside the message loop, which it ends.
+				EventHandler exit = null;
+				exit = (s, e) => { Application.Idle -= exit; app.Call("menu_App_Exit", null, EventArgs.Empty); };
+				Application.Idle += exit;
+				Application.Run();
 				Assert.False(App.Held(app.Hotkey));
 				Assert.False(app.Get<NotifyIcon>("notifyIcon1").Visible);
 			}
