@@ -114,7 +114,6 @@ namespace ExpressMenu
 
 		private void onkeyup(object sender, System.Windows.Forms.KeyEventArgs e)
 		{
-			frmMain frmParent = m_parentForm;
 			Keys c = e.KeyCode;
 			// A modifier on its own is not yet a combination, even when it is released first.
 			if (c == Keys.ControlKey || c == Keys.ShiftKey || c == Keys.Menu || c == Keys.LWin || c == Keys.RWin)
@@ -128,7 +127,7 @@ namespace ExpressMenu
 
 			// SetParentForm must have been called first. frmMain keeps the new hotkey only if it
 			// registers, and otherwise restores the old one.
-			frmParent.SetHotKey(c, bCtrl, bShift, bAlt, bWin);
+			m_parentForm.SetHotKey(c, bCtrl, bShift, bAlt, bWin);
 			// Closes after the first key other than a modifier is released, whatever the result.
 			Close();
 		}

@@ -7,7 +7,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Xml;
-using ExpressMenu;
 using ExpressMenu.Helpers;
 
 namespace ExpressMenu
@@ -257,9 +256,6 @@ namespace ExpressMenu
 				process.StartInfo.WorkingDirectory = (menuItem.SelectSingleNode("WorkingDirectory")).InnerText;
 			}
 
-			string fileExt = Path.GetExtension(process.StartInfo.FileName).ToLower();
-			bool fileIsLink = fileExt == ".lnk";  
-			
 			try
 			{
 				process.Start();
@@ -678,7 +674,7 @@ namespace ExpressMenu
 						dropDown.ImageScalingSize = new Size(m_iconSize, m_iconSize);
 						m_renderer.Attach(dropDown);
 						menuItems.Add(newItem);
-						PopulateMenu(((newItem as ToolStripMenuItem)).DropDownItems, node.SelectSingleNode("MenuItems"));
+						PopulateMenu(((ToolStripMenuItem)newItem).DropDownItems, node.SelectSingleNode("MenuItems"));
 					}
 				}
 				catch
