@@ -17,7 +17,7 @@ namespace ExpressMenu
 		const int HotkeyId = 100;
 		NotifyIcon notifyIcon1;
 		private ContextMenu cmnuSysTray;
-		private MenuItem menuItem7;
+		private MenuItem mnuSeparator;
 		
 		IContainer components;
 		
@@ -104,7 +104,7 @@ namespace ExpressMenu
 			this.mnuAbout = new System.Windows.Forms.MenuItem();
 			this.mnuEdit = new System.Windows.Forms.MenuItem();
 			this.mnuHotkey = new System.Windows.Forms.MenuItem();
-			this.menuItem7 = new System.Windows.Forms.MenuItem();
+			this.mnuSeparator = new System.Windows.Forms.MenuItem();
 			this.mnuExit = new System.Windows.Forms.MenuItem();
 			this.fileSystemWatcher1 = new System.IO.FileSystemWatcher();
 			this.contextMenuStrip1 = new System.Windows.Forms.ContextMenuStrip(this.components);
@@ -127,7 +127,7 @@ namespace ExpressMenu
             this.mnuAbout,
             this.mnuEdit,
             this.mnuHotkey,
-            this.menuItem7,
+            this.mnuSeparator,
             this.mnuExit});
 			// 
 			// mnuShow
@@ -154,10 +154,10 @@ namespace ExpressMenu
 			this.mnuHotkey.Text = "Hot Key...";
 			this.mnuHotkey.Click += new System.EventHandler(this.mnuHotkey_Click);
 			// 
-			// menuItem7
+			// mnuSeparator
 			// 
-			this.menuItem7.Index = 4;
-			this.menuItem7.Text = "-";
+			this.mnuSeparator.Index = 4;
+			this.mnuSeparator.Text = "-";
 			// 
 			// mnuExit
 			// 
@@ -197,7 +197,7 @@ namespace ExpressMenu
 			this.SizeGripStyle = System.Windows.Forms.SizeGripStyle.Hide;
 			this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
 			this.Text = "Express Menu";
-			this.Load += new System.EventHandler(this.Form1_Load);
+			this.Load += new System.EventHandler(this.frmMain_Load);
 			((System.ComponentModel.ISupportInitialize)(this.fileSystemWatcher1)).EndInit();
 			this.ResumeLayout(false);
 
@@ -218,7 +218,7 @@ namespace ExpressMenu
 			Application.Run();
 		}
 
-		private void Form1_Load(object sender, System.EventArgs e)
+		private void frmMain_Load(object sender, System.EventArgs e)
 		{
 			// Zero opacity keeps the briefly shown form from ever being visible.
 			this.Opacity = 0;
